@@ -25,7 +25,7 @@ public sealed class AgentRunSummaryDto
 
     public int TotalPages { get; set; }
 
-    public string? SiteGrade { get; set; }
+    public QuasaZoGrade? SiteGrade { get; set; }
 
     /// <summary>
     /// Null when the source run has no diff; set only from CrawlJobSummaryDto.RunDiff.
@@ -66,7 +66,7 @@ public sealed class AgentRunDiffSummaryDto
     public int? BaselineWarningCount { get; set; }
 
     /// <summary>Deploy Grade (GPA + letter) comparing this run to the chosen baseline.</summary>
-    public DeployGradeDto? DeployGrade { get; set; }
+    public QuasaZoGrade? DeployGrade { get; set; }
 
     /// <summary>
     /// Capped by AgentRunSummaryBuilder at its per-side limit, so these are not full finding lists.

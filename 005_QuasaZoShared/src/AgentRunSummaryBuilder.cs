@@ -26,7 +26,7 @@ public static class AgentRunSummaryBuilder
             ErrorCount = run.ErrorCount,
             WarningCount = run.WarningCount,
             InfoCount = run.InfoCount,
-            TotalPages = run.TotalPages,
+            TotalPages = run.TotalPages ?? 0,
             SiteGrade = run.SiteGrade,
             Diff = run.RunDiff is null ? null : BuildDiffSummary(run, run.RunDiff, maxFindingsPerSide)
         };
@@ -77,7 +77,7 @@ public static class AgentRunSummaryBuilder
             .Select(f => new AgentRunSummaryFindingDto
             {
                 Url = f.Url,
-                Severity = f.Severity,
+                Severity = f.Severity.ToString(),
                 CheckName = f.CheckName,
                 Message = f.Message,
                 FixHint = TruncateFixHint(CheckCatalog.TypicalFixFor(f.CheckName)),

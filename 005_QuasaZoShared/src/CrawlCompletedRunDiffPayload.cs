@@ -1,4 +1,3 @@
-using QuasaZo.Shared.Domain.Contracts;
 using System.Text.Json;
 
 namespace QuasaZo.Shared;

@@ -36,7 +36,7 @@ public sealed class CrawlRunDiffDto
     public int NewFindingCount { get; set; }
     public int ResolvedFindingCount { get; set; }
     public int DeltaUrlsChanged { get; set; }
-    public QuasaZoGrade DeployGrade { get; set; }
+    public QuasaZoGrade? DeployGrade { get; set; }
     public int ChangedPageCount { get; set; }
     /// <summary>
     /// The Example fields describe a single changed page; before and after values may be null when

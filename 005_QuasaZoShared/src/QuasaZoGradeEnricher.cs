@@ -27,7 +27,7 @@ public static class QuasaZoGradeEnricher
             ignoreRules)).Grade;
 
     /// <summary>Computes and returns the deploy grade without mutating a DTO.</summary>
-    public static QuasaZoGrade ComputeDeployGrade(
+    public static QuasaZoGrade? ComputeDeployGrade(
         CrawlRunDiffDto? diff,
         CrawlJobStatus status,
         int? totalPages,

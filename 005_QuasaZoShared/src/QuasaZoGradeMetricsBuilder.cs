@@ -31,18 +31,18 @@ public static class QuasaZoGradeMetricsBuilder
         var resolvedPages = ResolveTotalPages(status, totalPages, pagesProcessed, pages);
 
         if (failed)
-            return new SiteGradeMetrics(TotalPages: resolvedPages, FailingPages: 0, WarningPages: 0, Failed: true);
+            return new SiteGradeMetrics(TotalPages: resolvedPages, PagesWithErrors: 0, PagesWithWarnings: 0, CrawlFailed: true);
 
         // An empty page list counts as missing detail and drops to the summary estimate rather
         // than reporting zero failing pages.
         if (pages is { Count: > 0 })
         {
             var (failingPages, warningPages) = CountPagesBySeverity(pages, ignoreRules);
-            return new SiteGradeMetrics(resolvedPages, failingPages, warningPages, Failed: false);
+            return new SiteGradeMetrics(resolvedPages, failingPages, warningPages, CrawlFailed: false);
         }
 
         var (estimatedFailing, estimatedWarning) = EstimatePageCountsFromSummary(resolvedPages, errorCount, warningCount);
-        return new SiteGradeMetrics(resolvedPages, estimatedFailing, estimatedWarning, Failed: false);
+        return new SiteGradeMetrics(resolvedPages, estimatedFailing, estimatedWarning, CrawlFailed: false);
     }
 
     /// <summary>
@@ -59,12 +59,12 @@ public static class QuasaZoGradeMetricsBuilder
         // compared paths is zero and HasComparison is false.
         if (diff is null || string.IsNullOrWhiteSpace(diff.BaselineJobId))
             return new DeployGradeMetrics(
-                HasComparison: false,
-                VisibleNewFindings: 0,
-                VisibleResolvedFindings: 0,
-                NewErrorFindings: 0,
-                NewWarningFindings: 0,
-                NewPagesWithErrors: 0,
+                HasBaseline: false,
+                NewFindingCount: 0,
+                ResolvedFindingCount: 0,
+                NewErrorCount: 0,
+                NewWarningCount: 0,
+                NewErrorUrlCount: 0,
                 ComparedPathCount: 0);
 
         var ignores = ignoreRules ?? Array.Empty<IgnoreRule>();
@@ -79,12 +79,12 @@ public static class QuasaZoGradeMetricsBuilder
                 CountVisibleDiffFromPages(currentPages, baselinePages, ignores);
 
             return new DeployGradeMetrics(
-                HasComparison: true,
-                VisibleNewFindings: visibleNew,
-                VisibleResolvedFindings: visibleResolved,
-                NewErrorFindings: visibleNewErrors,
-                NewWarningFindings: visibleNewWarnings,
-                NewPagesWithErrors: visibleNewPagesWithErrors,
+                HasBaseline: true,
+                NewFindingCount: visibleNew,
+                ResolvedFindingCount: visibleResolved,
+                NewErrorCount: visibleNewErrors,
+                NewWarningCount: visibleNewWarnings,
+                NewErrorUrlCount: visibleNewPagesWithErrors,
                 ComparedPathCount: comparedPaths);
         }
 
@@ -101,12 +101,12 @@ public static class QuasaZoGradeMetricsBuilder
         var visibleResolvedCount = noVisibilityFilter ? diff.ResolvedFindingCount : visibleResolvedFindings.Count;
 
         return new DeployGradeMetrics(
-            HasComparison: true,
-            VisibleNewFindings: visibleNewCount,
-            VisibleResolvedFindings: visibleResolvedCount,
-            NewErrorFindings: CountBySeverity(visibleNewFindings, FindingSeverity.Error),
-            NewWarningFindings: CountBySeverity(visibleNewFindings, FindingSeverity.Warning),
-            NewPagesWithErrors: CountDistinctErrorUrls(visibleNewFindings),
+            HasBaseline: true,
+            NewFindingCount: visibleNewCount,
+            ResolvedFindingCount: visibleResolvedCount,
+            NewErrorCount: CountBySeverity(visibleNewFindings, FindingSeverity.Error),
+            NewWarningCount: CountBySeverity(visibleNewFindings, FindingSeverity.Warning),
+            NewErrorUrlCount: CountDistinctErrorUrls(visibleNewFindings),
             ComparedPathCount: comparedPaths);
     }
 
