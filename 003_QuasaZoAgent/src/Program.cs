@@ -1,0 +1,3 @@
+using QuasaZo.Agent;
+
+AgentHost.Build(args).Run();
