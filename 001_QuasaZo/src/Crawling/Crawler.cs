@@ -285,7 +285,7 @@ public sealed class Crawler
                 Severity.Info,
                 "Duplicate Path",
                 "This URL resolves to the same page content as another URL already audited",
-                Evidence: finalNorm.AbsoluteUri));
+                detail: finalNorm.AbsoluteUri));
             RedirectFindings.Apply(duplicateResult, requestedUrl, fetch);
             return (duplicateResult, []);
         }
@@ -328,7 +328,7 @@ public sealed class Crawler
                 Severity.Info,
                 "Outgoing Internal Links",
                 "Page has nofollow outgoing internal links",
-                Evidence: $"{nofollowCount} nofollow"));
+                detail: $"{nofollowCount} nofollow"));
         }
 
         return (result, links);

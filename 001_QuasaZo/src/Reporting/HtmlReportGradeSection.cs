@@ -40,8 +40,8 @@ internal static class HtmlReportGradeSection
         // The crawl is treated as finished, with processed equal to total, so the grade never
         // takes a partial-crawl path. No ignore rules apply here.
         var snapshot = QuasaZoGradeMetricsBuilder.BuildSiteMetrics(
-            status:        CrawlJobStatus.Completed,
-            processedPages: summary.TotalPages,
+            status:        CrawlJobStatus.Complete,
+            pagesProcessed: summary.TotalPages,
             totalPages:    summary.TotalPages,
             errorCount:    summary.ErrorCount,
             warningCount:  summary.WarningCount,
