@@ -193,7 +193,7 @@ namespace QuasaZo.Shared
                 : page.Url.TrimEnd('/');
         }
 
-        private static bool StringEqualsNormalized(string a, string b)
+        private static bool StringEqualsNormalized(string? a, string? b)
         {
             // Null, empty and whitespace-only text all compare equal, and surrounding whitespace
             // is ignored, but case is significant.
@@ -270,7 +270,7 @@ namespace QuasaZo.Shared
             };
         }
 
-        private static CrawlRunPageDiffDto TryBuildChangedPage(
+        private static CrawlRunPageDiffDto? TryBuildChangedPage(
             string path,
             CrawlPageResultDto baselinePage,
             CrawlPageResultDto currentPage,
