@@ -4,6 +4,7 @@ using System.Security.Cryptography;
 using System.Text;
 using System.Text.Json;
 using QuasaZo.Shared;
+using QuasaZo.Utilities;
 
 namespace QuasaZo.ServiceStub;
 
