@@ -95,7 +95,7 @@ internal static class CloudCliActions
             WriteTable(
                 output,
                 ["URL", "STATUS", "FINDINGS", "TITLE"],
-                run.Pages.Select(p => Row(
+                (run.Pages ?? []).Select(p => Row(
                     p.Url,
                     Number(p.StatusCode),
                     Number(p.Findings.Count),

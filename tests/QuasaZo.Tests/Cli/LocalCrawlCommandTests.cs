@@ -1,0 +1,54 @@
+using QuasaZo.Reporting;
+
+namespace QuasaZo.Tests.Cli;
+
+[Collection("TestSite")]
+public sealed class LocalCrawlCommandTests : IDisposable
+{
+    private readonly string _dir = Directory.CreateTempSubdirectory("qz-cli-crawl-").FullName;
+
+    public void Dispose() => Directory.Delete(_dir, recursive: true);
+
+    [Fact]
+    public async Task Crawl_writes_report_and_snapshot_and_compares_the_second_run()
+    {
+        var report = Path.Combine(_dir, "out", "report.html");
+
+        var first = await CliRun.RunAsync(null, "--sitemap", TestSiteFixture.SitemapUrl, "--output", report);
+
+        // The test site has pages with error findings, so a pipeline step would fail.
+        Assert.Equal(1, first.Exit);
+        Assert.Contains("Crawl complete:", first.Out);
+        Assert.Contains("<html", File.ReadAllText(report), StringComparison.OrdinalIgnoreCase);
+        Assert.True(File.Exists(SeoReportSnapshotBuilder.GetSnapshotPath(report)));
+        Assert.DoesNotContain("vs previous", first.Out);
+
+        var second = await CliRun.RunAsync(null, "--sitemap", TestSiteFixture.SitemapUrl, "--output", report);
+
+        Assert.Equal(1, second.Exit);
+        Assert.Contains("vs previous (", second.Out);
+        Assert.Contains("new 0, resolved 0", second.Out);
+    }
+
+    [Fact]
+    public async Task Loopback_sitemap_is_blocked_and_reported_as_a_fetch_error()
+    {
+        var report = Path.Combine(_dir, "loopback.html");
+
+        var result = await CliRun.RunAsync(null, "--sitemap", "http://127.0.0.1:9/sitemap.xml", "--output", report, "--quiet");
+
+        Assert.Equal(1, result.Exit);
+        Assert.Contains("Fetch", File.ReadAllText(report));
+    }
+
+    [Theory]
+    [InlineData(new[] { "--sitemap", TestSiteFixture.SitemapUrl, "--json" }, "--json is not supported with local --sitemap crawls")]
+    [InlineData(new string[0], "Usage: quasazo --sitemap <url>")]
+    public async Task Root_command_refuses_what_it_cannot_crawl(string[] args, string message)
+    {
+        var result = await CliRun.RunAsync(null, args);
+
+        Assert.Equal(1, result.Exit);
+        Assert.Contains(message, result.Error);
+    }
+}
