@@ -31,14 +31,15 @@ public sealed class LocalCrawlCommandTests : IDisposable
     }
 
     [Fact]
-    public async Task Loopback_sitemap_is_blocked_and_reported_as_a_fetch_error()
+    public async Task Loopback_sitemap_is_refused_by_the_address_guard()
     {
         var report = Path.Combine(_dir, "loopback.html");
 
         var result = await CliRun.RunAsync(null, "--sitemap", "http://127.0.0.1:9/sitemap.xml", "--output", report, "--quiet");
 
         Assert.Equal(1, result.Exit);
-        Assert.Contains("Fetch", File.ReadAllText(report));
+        Assert.Contains("Error: Blocked request to private address 127.0.0.1", result.Error);
+        Assert.False(File.Exists(report));
     }
 
     [Theory]
