@@ -33,7 +33,9 @@ public sealed class CanonicalCheck : ICheck
             return Task.FromResult<IReadOnlyList<Finding>>(findings);
         }
 
-        if (Uri.TryCreate(href, UriKind.Absolute, out var canonicalUri) &&
+        // On Unix a rooted path such as "/page" parses as an absolute file URI; like any other
+        // relative href it is not compared.
+        if (Uri.TryCreate(href, UriKind.Absolute, out var canonicalUri) && !canonicalUri.IsFile &&
             !string.Equals(
                 canonicalUri.AbsoluteUri.TrimEnd('/'),
                 context.Url.AbsoluteUri.TrimEnd('/'),
