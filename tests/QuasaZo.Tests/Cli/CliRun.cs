@@ -33,7 +33,7 @@ internal static class CliRun
 
     public static async Task<(int Exit, string Out, string Error)> RunAsync(CliAppHost host, params string[] args)
     {
-        var exit = await Program.BuildRootCommand(host).Parse(args).InvokeAsync();
+        var exit = await QuasaZo.Cli.Program.BuildRootCommand(host).Parse(args).InvokeAsync();
         return (exit, host.Out.ToString()!, host.Error.ToString()!);
     }
 }

@@ -14,16 +14,17 @@ public sealed class LocalCrawlCommandTests : IDisposable
     {
         var report = Path.Combine(_dir, "out", "report.html");
 
-        var first = await CliRun.RunAsync(null, "--sitemap", TestSiteFixture.SitemapUrl, "--output", report);
+        var first = await CliRun.RunAsync(CliRun.NewHost(), "--sitemap", TestSiteFixture.SitemapUrl, "--output", report);
 
         // The test site has pages with error findings, so a pipeline step would fail.
         Assert.Equal(1, first.Exit);
         Assert.Contains("Crawl complete:", first.Out);
-        Assert.Contains("<html", File.ReadAllText(report), StringComparison.OrdinalIgnoreCase);
+        // The sitemap's 127.0.0.1 page is refused by the address guard and reported as a Fetch error.
+        Assert.Contains("Fetch", File.ReadAllText(report));
         Assert.True(File.Exists(SeoReportSnapshotBuilder.GetSnapshotPath(report)));
         Assert.DoesNotContain("vs previous", first.Out);
 
-        var second = await CliRun.RunAsync(null, "--sitemap", TestSiteFixture.SitemapUrl, "--output", report);
+        var second = await CliRun.RunAsync(CliRun.NewHost(), "--sitemap", TestSiteFixture.SitemapUrl, "--output", report);
 
         Assert.Equal(1, second.Exit);
         Assert.Contains("vs previous (", second.Out);
@@ -35,7 +36,7 @@ public sealed class LocalCrawlCommandTests : IDisposable
     {
         var report = Path.Combine(_dir, "loopback.html");
 
-        var result = await CliRun.RunAsync(null, "--sitemap", "http://127.0.0.1:9/sitemap.xml", "--output", report, "--quiet");
+        var result = await CliRun.RunAsync(CliRun.NewHost(), "--sitemap", "http://127.0.0.1:9/sitemap.xml", "--output", report, "--quiet");
 
         Assert.Equal(1, result.Exit);
         Assert.Contains("Error: Blocked request to private address 127.0.0.1", result.Error);
@@ -47,7 +48,7 @@ public sealed class LocalCrawlCommandTests : IDisposable
     [InlineData(new string[0], "Usage: quasazo --sitemap <url>")]
     public async Task Root_command_refuses_what_it_cannot_crawl(string[] args, string message)
     {
-        var result = await CliRun.RunAsync(null, args);
+        var result = await CliRun.RunAsync(CliRun.NewHost(), args);
 
         Assert.Equal(1, result.Exit);
         Assert.Contains(message, result.Error);
