@@ -23,7 +23,7 @@ internal static class CliRun
         Error = new StringWriter(),
         ClientOptionsSeed = new QuasaZoClientOptions { BaseUrl = (apiOrigin ?? "http://127.0.0.1:9") + "/api", ApiKey = ApiKey },
         UtcNow = utcNow ?? (() => DateTimeOffset.UtcNow),
-        DelayAsync = delayAsync ?? ((_, _) => Task.CompletedTask),
+        DelayAsync = delayAsync ?? Task.Delay,
         GetCurrentVersion = () => version,
         GetCurrentProcessPath = () => processPath,
     };
