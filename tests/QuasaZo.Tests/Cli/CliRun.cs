@@ -23,7 +23,7 @@ internal static class CliRun
         Error = new StringWriter(),
         ClientOptionsSeed = new QuasaZoClientOptions { BaseUrl = (apiOrigin ?? "http://127.0.0.1:9") + "/api", ApiKey = ApiKey },
         UtcNow = utcNow ?? (() => DateTimeOffset.UtcNow),
-        DelayAsync = delayAsync ?? ((_, _) => Task.CompletedTask),
+        DelayAsync = delayAsync ?? Task.Delay,
         GetCurrentVersion = () => version,
         GetCurrentProcessPath = () => processPath,
     };
@@ -33,7 +33,7 @@ internal static class CliRun
 
     public static async Task<(int Exit, string Out, string Error)> RunAsync(CliAppHost host, params string[] args)
     {
-        var exit = await Program.BuildRootCommand(host).Parse(args).InvokeAsync();
+        var exit = await QuasaZo.Cli.Program.BuildRootCommand(host).Parse(args).InvokeAsync();
         return (exit, host.Out.ToString()!, host.Error.ToString()!);
     }
 }
