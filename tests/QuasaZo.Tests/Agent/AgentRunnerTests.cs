@@ -149,7 +149,7 @@ public sealed class AgentRunnerTests : IAsyncLifetime
         var start = await CliRun.RunAsync(origin, "scan", "start", "--sitemap", sitemapUrl,
             "--execution-mode", "Agent", "--agent-pool-id", Pool, "--json");
         var scanId = Json(start.Out).GetProperty("jobId").GetString()!;
-        var wait = await CliRun.RunAsync(CliRun.NewHost(origin, delayAsync: Task.Delay), "scan", "wait", scanId, "--interval", "1", "--timeout", "120");
+        var wait = await CliRun.RunAsync(origin, "scan", "wait", scanId, "--interval", "1", "--timeout", "120");
         Assert.True(wait.Exit == 0 || sitemapUrl != TestSiteFixture.SitemapUrl, wait.Out + wait.Error);
         return scanId;
     }
