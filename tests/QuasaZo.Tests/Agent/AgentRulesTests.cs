@@ -14,7 +14,7 @@ public sealed class AgentRulesTests
     [InlineData("some-new-reason", AgentClaimAuthAction.StopRunner)]
     [InlineData("subscription-lapsed", AgentClaimAuthAction.EnterRecovery)]
     [InlineData("token-expired", AgentClaimAuthAction.EnterRecovery)]
-    public void ClaimAuthFailureStopsOnlyWhenNothingCanRecover(string? reason, AgentClaimAuthAction expected)
+    public void Claim_auth_failure_stops_only_when_nothing_can_recover(string? reason, AgentClaimAuthAction expected)
     {
         var error = reason is null ? null : AgentCredentialDiagnostics.BuildAuthError(reason);
         Assert.Equal(expected, AgentRunnerAuthDecision.EvaluateClaimAuthFailure(error));
@@ -25,11 +25,11 @@ public sealed class AgentRulesTests
     [InlineData(21, 20, true)]
     [InlineData(1, 0, false)]
     [InlineData(2, 0, true)]
-    public void ChunkingStartsAboveTheThreshold(int pageCount, int above, bool chunked)
+    public void Chunking_starts_above_the_threshold(int pageCount, int above, bool chunked)
         => Assert.Equal(chunked, AgentChunkedReport.ShouldUseChunkedUpload(pageCount, above));
 
     [Fact]
-    public void ReportPagesAreSelectedAndLeftOutForVeryLargeCrawls()
+    public void Report_pages_are_selected_and_left_out_for_very_large_crawls()
     {
         var pages = Enumerable.Range(0, 4).Select(i => new CrawlPageResultDto
         {
@@ -50,7 +50,7 @@ public sealed class AgentRulesTests
     }
 
     [Fact]
-    public void TokenFileKeepsTheTrimmedTokenAndMissingReadsAsNull()
+    public void Token_file_keeps_the_trimmed_token_and_missing_reads_as_null()
     {
         var path = Path.Combine(Path.GetTempPath(), $"qz-token-{Guid.NewGuid():N}", "token.txt");
         Assert.Null(AgentCredentialTokenFile.TryRead(path));
@@ -60,7 +60,7 @@ public sealed class AgentRulesTests
     }
 
     [Fact]
-    public async Task MissingApiBaseUrlStopsTheHostAtStart()
+    public async Task Missing_api_base_url_stops_the_host_at_start()
     {
         using var host = AgentHost.Build(["--QuasaZoAgent:ApiBaseUrl=", "--QuasaZoAgent:EnrollmentToken=any"]);
         await Assert.ThrowsAsync<OptionsValidationException>(() => host.StartAsync());

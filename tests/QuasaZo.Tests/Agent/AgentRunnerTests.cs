@@ -24,7 +24,7 @@ public sealed class AgentRunnerTests : IAsyncLifetime
     private WebApplication? _stub;
 
     [Fact]
-    public async Task UnpaidAgentRecoversThenRunsPaidScansEndToEnd()
+    public async Task Unpaid_agent_recovers_then_runs_paid_scans_end_to_end()
     {
         var (state, origin) = await StartStubAsync();
         var logs = await StartAgentAsync(origin, "EnrollmentToken=any");
@@ -50,7 +50,7 @@ public sealed class AgentRunnerTests : IAsyncLifetime
     /// findings on many URLs show the chunks were sent and stored.
     /// </summary>
     [Fact]
-    public async Task LargeCrawlIsReportedInChunks()
+    public async Task Large_crawl_is_reported_in_chunks()
     {
         var (state, origin) = await StartStubAsync();
         state.MarkPaid();
@@ -63,7 +63,7 @@ public sealed class AgentRunnerTests : IAsyncLifetime
 
     /// <summary>The crawler's guard refuses a loopback sitemap, so the crawl fails and is reported so.</summary>
     [Fact]
-    public async Task FailedCrawlIsReportedAsFailed()
+    public async Task Failed_crawl_is_reported_as_failed()
     {
         var (state, origin) = await StartStubAsync();
         state.MarkPaid();
@@ -77,7 +77,7 @@ public sealed class AgentRunnerTests : IAsyncLifetime
 
     /// <summary>A restarted agent whose stored credential has expired renews it instead of stopping.</summary>
     [Fact]
-    public async Task ExpiredStoredCredentialIsRefreshed()
+    public async Task Expired_stored_credential_is_refreshed()
     {
         var (_, origin) = await StartStubAsync("--ServiceStub:CredentialLifetimeSeconds=2");
         var first = await StartAgentAsync(origin, "EnrollmentToken=any", "PollIntervalSeconds=60");
@@ -93,7 +93,7 @@ public sealed class AgentRunnerTests : IAsyncLifetime
     }
 
     [Fact]
-    public async Task FatalClaimRefusalStopsTheHost()
+    public async Task Fatal_claim_refusal_stops_the_host()
     {
         var (_, origin) = await StartStubAsync();
         var logs = await StartAgentAsync(origin, "CredentialToken=not-a-credential", "AgentId=agent-1");
