@@ -1,5 +1,6 @@
 using System.CommandLine;
 using System.Globalization;
+using System.Text.Json;
 using QuasaZo.ApiClient;
 using QuasaZo.Shared;
 using static QuasaZo.Cli.CloudCliFormatter;
@@ -32,7 +33,7 @@ internal static class CloudCliActions
             var client = new QuasaZoApiClient(http, options);
             return await operation(client, json, ct).ConfigureAwait(false);
         }
-        catch (Exception ex) when (ex is QuasaZoApiException or HttpRequestException or InvalidOperationException)
+        catch (Exception ex) when (ex is QuasaZoApiException or HttpRequestException or InvalidOperationException or JsonException)
         {
             host.Error.WriteLine($"Error: {ex.Message}");
             return 1;

@@ -27,8 +27,10 @@ internal sealed class AgentApiClient : IDisposable
     {
         ArgumentNullException.ThrowIfNull(options);
         var o = options.Value;
-        // ApiBaseUrl is the site origin, so every path below starts with "api/".
-        _httpClient = new HttpClient { BaseAddress = new Uri(o.ApiBaseUrl.TrimEnd('/') + "/") };
+        // ApiBaseUrl is the site origin, so every path below starts with "api/". A malformed one
+        // leaves no base address, so the first request fails instead of the host's start.
+        Uri.TryCreate(o.ApiBaseUrl.TrimEnd('/') + "/", UriKind.Absolute, out var baseAddress);
+        _httpClient = new HttpClient { BaseAddress = baseAddress };
         _httpClient.DefaultRequestHeaders.UserAgent.ParseAdd(AgentMetadata.UserAgent);
         _maxHttpRetries = Math.Max(0, o.MaxHttpRetries);
         _retryBaseDelay = TimeSpan.FromSeconds(Math.Max(0, o.EnrollmentRetryBaseDelaySeconds));
@@ -160,7 +162,7 @@ internal sealed class AgentApiClient : IDisposable
 
                 _logger.LogDebug("POST {Path} answered {StatusCode}.", path, (int)response.StatusCode);
             }
-            catch (Exception ex) when (ex is HttpRequestException or JsonException
+            catch (Exception ex) when (ex is HttpRequestException or JsonException or InvalidOperationException
                                        || (ex is TaskCanceledException && !cancellationToken.IsCancellationRequested))
             {
                 _logger.LogDebug(ex, "POST {Path} failed.", path);

@@ -36,6 +36,7 @@ public static class CheckCatalog
         Entry("Open Graph", "Add og:title, og:type, og:description, og:image and an og:url equal to the canonical."),
         Entry("Orphan Page", "Link to the page from at least one other page of the site."),
         Entry("Outgoing Internal Links", "Remove rel=nofollow from links to your own pages."),
+        Entry("Redirect", "Link to the final URL directly and collapse redirect chains into one hop."),
         Entry("Sitemap", "List every indexable page in the sitemap and leave noindex URLs out."),
         Entry("Slow Server Response", "Cut server response time with caching, a CDN or faster backend work."),
         Entry("Structured Data", "Fix the JSON-LD: valid JSON, a schema.org @context, an @type and required properties."),

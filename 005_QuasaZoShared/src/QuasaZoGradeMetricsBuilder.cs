@@ -15,7 +15,7 @@ public static class QuasaZoGradeMetricsBuilder
 {
     /// <summary>
     /// Builds site metrics from crawl summary + optional detailed page results.
-    /// Failed jobs set <see cref="SiteGradeMetrics.Failed"/>; otherwise uses per-page counts when available.
+    /// Failed jobs set <see cref="SiteGradeMetrics.CrawlFailed"/>; otherwise uses per-page counts when available.
     /// </summary>
     public static SiteGradeMetrics BuildSiteMetrics(
         CrawlJobStatus status,
@@ -56,7 +56,7 @@ public static class QuasaZoGradeMetricsBuilder
         IReadOnlyList<IgnoreRule>? ignoreRules = null)
     {
         // Without a baseline job there is nothing to compare against, so every count including
-        // compared paths is zero and HasComparison is false.
+        // compared paths is zero and HasBaseline is false.
         if (diff is null || string.IsNullOrWhiteSpace(diff.BaselineJobId))
             return new DeployGradeMetrics(
                 HasBaseline: false,

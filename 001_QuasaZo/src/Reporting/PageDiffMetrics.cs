@@ -1,5 +1,4 @@
 using QuasaZo.Models;
-using QuasaZo.Shared;
 using QuasaZo.Utilities;
 
 namespace QuasaZo.Reporting;
@@ -167,4 +166,9 @@ public static class CrawlRunPageDiffMetrics
         // "a" + "bc".
         return $"{(int)f.Severity}\x1F{f.CheckName}\x1F{f.Message}\x1F{d}";
     }
+}
+
+/// <summary>Page counts per side after URL keying (see <see cref="CrawlCompareMode"/>).</summary>
+public sealed record PathAlignmentCoverage(int PathsOnlyInBaseline, int PathsOnlyInCurrent, int PathsMatched)
+{
 }

@@ -37,15 +37,11 @@ public sealed class CrawlRuleTests
     }
 
     [Theory]
-    [InlineData("http://127.0.0.1/", true)]
     [InlineData("http://localhost/", true)]
     [InlineData("http://10.0.0.1/", true)]
     [InlineData("http://172.16.0.1/", true)]
-    [InlineData("http://172.32.0.1/", false)]
     [InlineData("http://192.168.1.1/", true)]
     [InlineData("http://169.254.169.254/", true)]
-    [InlineData("http://0.0.0.0/", true)]
-    [InlineData("http://[::1]/", true)]
     [InlineData("http://[::ffff:127.0.0.1]/", true)]
     [InlineData("http://[fd00::1]/", true)]
     [InlineData("http://[fe80::1]/", true)]

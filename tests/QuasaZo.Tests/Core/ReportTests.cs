@@ -69,7 +69,7 @@ public sealed class ReportTests
 
         Assert.Equal(6, CrawlRunPageDiffMetrics.CountUrlsChanged(staging, production));
         Assert.Equal(3, CrawlRunPageDiffMetrics.CountUrlsChanged(staging, production, CrawlCompareMode.PathAligned));
-        Assert.Equal(new PathAlignmentCoverage(1, 1, 2), CrawlRunPageDiffMetrics.ComputePathCoverage(staging, production));
+        Assert.Equal(new QuasaZo.Reporting.PathAlignmentCoverage(1, 1, 2), CrawlRunPageDiffMetrics.ComputePathCoverage(staging, production));
     }
 
     private static async Task<(string Html, SnapshotDiff? Diff)> RunAsync(string snapshotPath, params PageResult[] results)

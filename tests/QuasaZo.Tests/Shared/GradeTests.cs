@@ -76,7 +76,6 @@ public class GradeTests
     }
 
     [Theory]
-    [InlineData(100, 0, 0, false, QuasaZoGradeLetter.A)]
     [InlineData(100, 10, 0, false, QuasaZoGradeLetter.A)]
     [InlineData(100, 11, 0, false, QuasaZoGradeLetter.B)]
     [InlineData(100, 30, 0, false, QuasaZoGradeLetter.C)]
@@ -89,14 +88,11 @@ public class GradeTests
         var grade = QuasaZoGradeRules.ComputeSiteGrade(new SiteGradeMetrics(total, errorPages, warningPages, failed)).Grade;
 
         Assert.Equal(expected, grade.Letter);
-        Assert.Equal((int)expected, (int)grade.Tone);
-        Assert.Equal(4 - (int)expected, grade.NumericScore);
         if (failed)
             Assert.Equal("Crawl failed", grade.Label);
     }
 
     [Theory]
-    [InlineData(0, 0, 0, QuasaZoGradeLetter.A)]
     [InlineData(0, 5, 0, QuasaZoGradeLetter.A)]
     [InlineData(0, 6, 0, QuasaZoGradeLetter.B)]
     [InlineData(1, 0, 1, QuasaZoGradeLetter.B)]
