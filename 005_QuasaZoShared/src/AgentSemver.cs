@@ -1,4 +1,5 @@
 using System.Globalization;
+using System.Numerics;
 
 namespace QuasaZo.Shared;
 
@@ -104,9 +105,9 @@ public static class AgentSemver
                 return false;
             }
 
-            // char.IsDigit also accepts non-ASCII digits, which int.Parse with invariant culture
-            // may reject.
-            if (!segment.All(char.IsDigit))
+            // Only ASCII digits count, since int.Parse with invariant culture rejects other
+            // Unicode digits.
+            if (!segment.All(char.IsAsciiDigit))
             {
                 return false;
             }
@@ -176,14 +177,14 @@ public static class AgentSemver
 
             var l = leftParts[i];
             var r = rightParts[i];
-            var lNumeric = l.All(char.IsDigit);
-            var rNumeric = r.All(char.IsDigit);
+            var lNumeric = l.All(char.IsAsciiDigit);
+            var rNumeric = r.All(char.IsAsciiDigit);
 
             if (lNumeric && rNumeric)
             {
-                // Numeric prerelease parts are not length-capped, so a very long one can overflow
-                // int.Parse.
-                var cmp = int.Parse(l, CultureInfo.InvariantCulture).CompareTo(int.Parse(r, CultureInfo.InvariantCulture));
+                // Numeric prerelease parts are not length-capped, so they are parsed as BigInteger,
+                // which no length overflows.
+                var cmp = BigInteger.Parse(l, CultureInfo.InvariantCulture).CompareTo(BigInteger.Parse(r, CultureInfo.InvariantCulture));
                 if (cmp != 0)
                 {
                     return cmp;

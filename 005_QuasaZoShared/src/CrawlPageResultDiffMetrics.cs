@@ -144,12 +144,13 @@ namespace QuasaZo.Shared
         public static string FindingFingerprint(string url, CrawlFindingDto finding, CrawlCompareMode mode = CrawlCompareMode.SameSite)
         {
             var detail = finding.Detail ?? string.Empty;
-            // The page key is part of the fingerprint, so in SameSite mode the same finding on
-            // URLs differing only by trailing slash still matches.
+            // The page key is part of the fingerprint, lowercased as page keys compare
+            // case-insensitively, so in SameSite mode the same finding on URLs differing only by
+            // trailing slash or letter case still matches.
             var pageKey = mode == CrawlCompareMode.PathAligned
                 ? UrlCompareKey.NormalizePath(url)
                 : url.TrimEnd('/');
-            return $"{finding.Severity}\u001F{finding.CheckName}\u001F{finding.Message}\u001F{detail}\u001F{pageKey}";
+            return $"{finding.Severity}\u001F{finding.CheckName}\u001F{finding.Message}\u001F{detail}\u001F{pageKey.ToLowerInvariant()}";
         }
 
         private static HashSet<string> CollectPathKeys(IReadOnlyList<CrawlPageResultDto> pages)

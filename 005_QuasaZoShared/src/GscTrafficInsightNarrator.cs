@@ -34,13 +34,14 @@ public static class GscTrafficInsightNarrator
             referenceEnd = DateOnly.FromDateTime(DateTime.UtcNow.AddDays(-1));
         }
 
-        // Each boundary from movers wins when set; only default (unset) dates are derived. With
+        // Each boundary from movers wins when set, except the current end, which is referenceEnd
+        // so that referenceEndDate overrides it; only default (unset) dates are derived. With
         // referenceEnd Mar 28 and 28 days, current is Mar 1–Mar 28 and prior is Feb 1–Feb 29 in a
         // leap year, two equal windows that meet without overlap.
         var currentStart = movers.CurrentPeriodStart != default
             ? movers.CurrentPeriodStart
             : referenceEnd.AddDays(-(periodDays - 1));
-        var currentEnd = movers.CurrentPeriodEnd != default ? movers.CurrentPeriodEnd : referenceEnd;
+        var currentEnd = referenceEnd;
         var priorStart = movers.PriorPeriodStart != default
             ? movers.PriorPeriodStart
             : currentStart.AddDays(-periodDays);
@@ -199,7 +200,7 @@ public static class GscTrafficInsightNarrator
 
                 claims.Add(new GscTrafficInsightClaimDto
                 {
-                    Text = $"{DisplayPath(mover.PageUrl)} lost {FormatCount(-mover.DeltaClicks)} clicks and {FormatCount(-mover.DeltaImpressions)} impressions{causeClause}.",
+                    Text = $"{DisplayPath(mover.PageUrl)} {(mover.DeltaClicks > 0 ? "gained" : "lost")} {FormatCount(mover.DeltaClicks)} clicks and {(mover.DeltaImpressions > 0 ? "gained" : "lost")} {FormatCount(mover.DeltaImpressions)} impressions{causeClause}.",
                     EvidenceKeys = BuildMoverEvidenceKeys(moverKey, mover),
                 });
             }
@@ -504,7 +505,9 @@ public static class GscTrafficInsightNarrator
 
         // When only one side has text it is shown untruncated; when both are blank or null the
         // word "updated" stands in.
-        return change.AfterSnippet ?? change.BeforeSnippet ?? "updated";
+        return !string.IsNullOrWhiteSpace(change.AfterSnippet) ? change.AfterSnippet
+            : !string.IsNullOrWhiteSpace(change.BeforeSnippet) ? change.BeforeSnippet
+            : "updated";
     }
 
     private static string FormatBlockingDetail(MatchedCrawlChangeDto change)

@@ -8,7 +8,7 @@ internal static class HtmlReportCanonicalizer
     internal static IReadOnlyList<PageResult> CollapseByCanonicalUrl(IReadOnlyList<PageResult> results)
     {
         return results
-            .GroupBy(r => NormalizeForGrouping(r.Url), StringComparer.OrdinalIgnoreCase)
+            .GroupBy(r => NormalizeForGrouping(r.Url), StringComparer.Ordinal)
             .Select(group =>
             {
                 // Most findings wins, then shorter URL, then alphabetical, so /a beats /a/ on a

@@ -101,6 +101,16 @@ public class GscTests
         Assert.Equal(new[] { "mover-0", "diff-j2" }, answer.Claims[1].EvidenceKeys);
         Assert.Contains(answer.Evidence, e => e.Key == "diff-j2" && e.JobId == "j2");
         Assert.Null(GscTrafficInsightNarrator.Build(site, Movers(), "unknown").Answer);
+
+        var gainer = new GscTrafficMoversResponseDto
+        {
+            PeriodDays = 7,
+            CurrentPeriodEnd = March(28),
+            Insights = [new() { PageUrl = "https://acme.test/faq", DeltaClicks = 10, DeltaImpressions = -50 }],
+        };
+        var overridden = GscTrafficInsightNarrator.Build(site, gainer, "clicks-drop", referenceEndDate: March(21));
+        Assert.Equal((March(15), March(21), 500d), (overridden.CurrentPeriodStart, overridden.CurrentPeriodEnd, overridden.SiteDeltaClicks));
+        Assert.StartsWith("/faq gained 10 clicks and lost 50 impressions", Assert.Single(overridden.Answer!.Claims).Text);
     }
 
     [Theory]
