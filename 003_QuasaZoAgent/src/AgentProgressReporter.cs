@@ -68,23 +68,23 @@ internal sealed class AgentProgressReporter : IAsyncDisposable
         }
 
         if (shouldSend)
-            _ = FlushCoreAsync(fireAndForget: true);
+            _ = FlushCoreAsync();
     }
 
     /// <summary>Awaits the most recent captured update. Safe to call repeatedly.</summary>
     public async Task FlushAsync(CancellationToken cancellationToken = default)
-        => await FlushCoreAsync(fireAndForget: false, cancellationToken).ConfigureAwait(false);
+        => await FlushCoreAsync(cancellationToken).ConfigureAwait(false);
 
     /// <summary>
     /// Each send is chained after the previous in-flight one, so reports reach the API in order and
     /// never overlap.
     /// </summary>
-    private Task FlushCoreAsync(bool fireAndForget, CancellationToken cancellationToken = default)
+    private Task FlushCoreAsync(CancellationToken cancellationToken = default)
     {
         lock (_lock)
         {
             _inflight = SendLatestAsync(_inflight, cancellationToken);
-            return fireAndForget ? _inflight : _inflight;
+            return _inflight;
         }
     }
 

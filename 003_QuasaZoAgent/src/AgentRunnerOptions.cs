@@ -49,18 +49,18 @@ public sealed class AgentRunnerOptions
     /// Default 20 falls below MaxReportPages of 25, so crawls of 20 to 25 pages still go out in
     /// chunks of 5.
     /// </summary>
-    public int MaxReportPages { get; set; } = 25;
+    public int MaxReportPages { get; set; } = AgentReportPages.DefaultMaxReportPages;
 
     /// <summary>
     /// With the default 25 pages this caps one report at 25 × 8 = 200 findings.
     /// </summary>
-    public int MaxFindingsPerReportPage { get; set; } = 8;
+    public int MaxFindingsPerReportPage { get; set; } = AgentReportPages.DefaultMaxFindingsPerPage;
 
     /// <summary>Maximum audited pages included in one findings-only progress chunk before sending the chunk report.</summary>
-    public int PagesPerReportChunk { get; set; } = 5;
+    public int PagesPerReportChunk { get; set; } = AgentChunkedReport.DefaultPagesPerChunk;
 
     /// <summary>Crawl size at or above which reports are sent as findings-only progress chunks instead of one final report.</summary>
-    public int ChunkedReportAbovePageCount { get; set; } = 20;
+    public int ChunkedReportAbovePageCount { get; set; } = AgentChunkedReport.DefaultChunkedReportAbovePageCount;
 
     /// <summary>Soft cadence for progress reports during long-running jobs.</summary>
     public int ProgressReportIntervalSeconds { get; set; } = 5;
