@@ -116,10 +116,9 @@ internal static class CloudCliFormatter
 
     private static JsonSerializerOptions CreateJsonOptions()
     {
-        var options = new JsonSerializerOptions(ApiJson.Options)
+        return new JsonSerializerOptions(ApiJson.Options)
         {
             WriteIndented = true,
         };
-        return options;
     }
 }
