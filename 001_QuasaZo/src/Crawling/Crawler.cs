@@ -112,7 +112,7 @@ public sealed class Crawler
                             provisionalBatchBuffer.ToList(),
                             nextProvisionalBatchIndex++,
                             IsFinal: false));
-                        provisionalBatchBuffer!.Clear();
+                        provisionalBatchBuffer.Clear();
                     }
                 }
 
@@ -257,15 +257,13 @@ public sealed class Crawler
         if (!fetch.IsHtml)
             return (null, []);
 
-        var finalNorm = UrlNormalizer.Normalize(fetch.FinalUrl) ?? fetch.FinalUrl;
-
         // A page counts as listed if either the requested or the final URL is in the sitemap.
-        var listedInSitemap = fromSitemap.Contains(requestedUrl) || fromSitemap.Contains(finalNorm);
+        var listedInSitemap = fromSitemap.Contains(requestedUrl) || fromSitemap.Contains(finalUrl);
 
         // TryAdd is atomic, so across concurrent tasks only one URL claims a final address and
         // gets full checks. Which one wins within a wave depends on timing. The others get no
         // checks and no outgoing links.
-        if (!auditedFinalUrls.TryAdd(finalNorm, 0))
+        if (!auditedFinalUrls.TryAdd(finalUrl, 0))
         {
             // Same document already audited via another URL (redirect, slash variant, etc.)
             var document = await _htmlParser.ParseDocumentAsync(fetch.HtmlContent, ct);
@@ -285,7 +283,7 @@ public sealed class Crawler
                 Severity.Info,
                 "Duplicate Path",
                 "This URL resolves to the same page content as another URL already audited",
-                detail: finalNorm.AbsoluteUri));
+                detail: finalUrl.AbsoluteUri));
             RedirectFindings.Apply(duplicateResult, requestedUrl, fetch);
             return (duplicateResult, []);
         }
@@ -319,7 +317,7 @@ public sealed class Crawler
 
         var links = InternalLinkDiscovery.ExtractInternalLinks(fullDocument, finalUrl, fromSitemap);
         // Links are credited to the normalized final URL as their source.
-        InternalLinkDiscovery.RecordIncomingLinks(finalNorm, links, incomingLinkStats);
+        InternalLinkDiscovery.RecordIncomingLinks(finalUrl, links, incomingLinkStats);
 
         var nofollowCount = links.Count(l => l.Nofollow);
         if (nofollowCount > 0)

@@ -68,15 +68,13 @@ public sealed class PageFetcher
                 // keep status, headers, redirects and timing.
                 if (!contentType.Contains("text/html", StringComparison.OrdinalIgnoreCase))
                 {
-                    var elapsedMs = ElapsedMs(stopwatch);
                     return new PageFetchResult(finalUrl, statusCode, false, null, response.Headers, null,
-                        redirectHops, elapsedMs);
+                        redirectHops, ElapsedMs(stopwatch));
                 }
 
                 var html = await response.Content.ReadAsStringAsync(attemptCt).ConfigureAwait(false);
-                var elapsedMsOk = ElapsedMs(stopwatch);
                 return new PageFetchResult(finalUrl, statusCode, true, html, response.Headers, null,
-                    redirectHops, elapsedMsOk);
+                    redirectHops, ElapsedMs(stopwatch));
             }
             catch (OperationCanceledException) when (ct.IsCancellationRequested)
             {

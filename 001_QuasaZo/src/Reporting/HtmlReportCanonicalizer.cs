@@ -21,15 +21,15 @@ internal static class HtmlReportCanonicalizer
 
                 // Findings from all rows are kept, de-duplicated by Finding's own equality.
                 var merged = group.SelectMany(r => r.Findings).Distinct().ToList();
-                var merged_result = new PageResult
+                var mergedResult = new PageResult
                 {
                     Url = winner.Url,
                     StatusCode = winner.StatusCode,
                     Title = winner.Title,
                     Description = winner.Description,
                 };
-                merged_result.Findings.AddRange(merged);
-                return merged_result;
+                mergedResult.Findings.AddRange(merged);
+                return mergedResult;
             })
             .ToList();
     }

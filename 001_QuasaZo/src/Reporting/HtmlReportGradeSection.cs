@@ -39,7 +39,7 @@ internal static class HtmlReportGradeSection
         var dto = MapPages(results);
         // The crawl is treated as finished, with processed equal to total, so the grade never
         // takes a partial-crawl path. No ignore rules apply here.
-        var snapshot = QuasaZoGradeMetricsBuilder.BuildSiteMetrics(
+        var metrics = QuasaZoGradeMetricsBuilder.BuildSiteMetrics(
             status:        CrawlJobStatus.Complete,
             pagesProcessed: summary.TotalPages,
             totalPages:    summary.TotalPages,
@@ -47,7 +47,7 @@ internal static class HtmlReportGradeSection
             warningCount:  summary.WarningCount,
             pages:         dto,
             ignoreRules:   null);
-        return QuasaZoGradeRules.ComputeSiteGrade(snapshot).Grade;
+        return QuasaZoGradeRules.ComputeSiteGrade(metrics).Grade;
     }
 
     internal static DeployGradeResult ComputeDeployGrade(SnapshotDiff? snapshotDiff, int totalPages)
@@ -57,8 +57,7 @@ internal static class HtmlReportGradeSection
         if (snapshotDiff is null)
             return DeployGradeResult.FirstBaseline();
 
-        var m = BuildDeployMetrics(snapshotDiff, totalPages);
-        return QuasaZoGradeRules.ComputeDeployGrade(m);
+        return QuasaZoGradeRules.ComputeDeployGrade(BuildDeployMetrics(snapshotDiff, totalPages));
     }
 
     private static DeployGradeMetrics BuildDeployMetrics(SnapshotDiff diff, int totalPages)
@@ -106,7 +105,7 @@ internal static class HtmlReportGradeSection
                 StatusCode = r.StatusCode,
                 Title   = r.Title,
                 Description = r.Description,
-                HighestFindingSeverity = r.HighestFindingSeverity is { } sv ? (FindingSeverity)sv : null,
+                HighestFindingSeverity = r.HighestFindingSeverity,
                 Findings = r.Findings.Select(f => new CrawlFindingDto
                 {
                     Severity  = f.Severity,
@@ -127,10 +126,10 @@ internal static class HtmlReportGradeSection
         var aria      = System.Net.WebUtility.HtmlEncode($"{caption}: {grade.DisplayText}");
         sb.Append($"<div class=\"grade {toneClass}\" role=\"listitem\" aria-label=\"{aria}\">");
         sb.Append($"<span class=\"grade-letter\" aria-hidden=\"true\">{grade.Letter}</span>");
-        sb.Append($"<span class=\"grade-meta\">");
+        sb.Append("<span class=\"grade-meta\">");
         sb.Append($"<span class=\"grade-caption\">{System.Net.WebUtility.HtmlEncode(caption)}</span>");
         sb.Append($"<span class=\"grade-label\">{System.Net.WebUtility.HtmlEncode(grade.Label)}</span>");
-        sb.Append($"</span></div>");
+        sb.Append("</span></div>");
     }
 
     private static void AppendFirstBaseline(System.Text.StringBuilder sb)

@@ -11,7 +11,7 @@ internal static class HtmlReportPageViews
         sb.Append("<div id=\"view-by-page\" class=\"view-panel\" role=\"region\" aria-label=\"Results by page\">");
         // Order: pages with any error first, then any warning, then more findings, then URL
         // ignoring case. For example, a page with 1 error sorts above one with 5 warnings.
-        var hasFindingsOrder = canonicalResults
+        var sortedResults = canonicalResults
             .OrderByDescending(r => r.Findings.Any(f => f.Severity == Severity.Error))
             .ThenByDescending(r => r.Findings.Any(f => f.Severity == Severity.Warning))
             .ThenByDescending(r => r.Findings.Count)
@@ -19,8 +19,8 @@ internal static class HtmlReportPageViews
             .ToList();
         // Both filters keep the sorted order. Clean pages tie on every key except URL, so they
         // list alphabetically.
-        var pages = hasFindingsOrder.Where(r => r.Findings.Count > 0).ToList();
-        var cleanPages = hasFindingsOrder.Where(r => r.Findings.Count == 0).ToList();
+        var pages = sortedResults.Where(r => r.Findings.Count > 0).ToList();
+        var cleanPages = sortedResults.Where(r => r.Findings.Count == 0).ToList();
         // A section title appears only when its list is non-empty. With no results at all, the
         // panel is an empty div.
         if (pages.Count > 0)
@@ -72,8 +72,8 @@ internal static class HtmlReportPageViews
             var infoN = items.Count(x => x.f.Severity == Severity.Info);
             // The class comes from the most severe finding present. A group always has at least
             // one finding, so there is no "clean" case here.
-            var group = errN > 0 ? "has-error" : warnN > 0 ? "has-warning" : "has-info";
-            sb.Append($"<details class=\"{group}\">");
+            var groupClass = errN > 0 ? "has-error" : warnN > 0 ? "has-warning" : "has-info";
+            sb.Append($"<details class=\"{groupClass}\">");
             sb.Append("<summary>");
             sb.Append("<span class=\"arrow\"></span>");
             sb.Append($"<span class=\"page-url\">{WebUtility.HtmlEncode(grp.Key)}</span>");

@@ -19,17 +19,17 @@ public static class CrawlRunPageDiffMetrics
         if (previous is null || previous.Count == 0)
             return 0;
 
-        var byA = ToByPageKey(previous, mode);
-        var byB = ToByPageKey(current, mode);
+        var previousByKey = ToByPageKey(previous, mode);
+        var currentByKey = ToByPageKey(current, mode);
         // Union of both runs' keys, so pages present in only one run are still visited.
-        var keys = byA.Keys.ToHashSet(StringComparer.OrdinalIgnoreCase);
-        foreach (var k in byB.Keys) keys.Add(k);
+        var keys = previousByKey.Keys.ToHashSet(StringComparer.OrdinalIgnoreCase);
+        foreach (var k in currentByKey.Keys) keys.Add(k);
 
         var n = 0;
         foreach (var key in keys)
         {
-            byA.TryGetValue(key, out var a);
-            byB.TryGetValue(key, out var b);
+            previousByKey.TryGetValue(key, out var a);
+            currentByKey.TryGetValue(key, out var b);
             // A page missing from either run counts as one change.
             if (a is null || b is null) { n++; continue; }
             if (a.StatusCode != b.StatusCode || !StringEqualsNormalized(a.Title, b.Title)
@@ -82,7 +82,7 @@ public static class CrawlRunPageDiffMetrics
             return true;
         }
 
-        var byA = previous is null ? null : ToByPageKey(previous, CrawlCompareMode.SameSite);
+        var previousByKey = previous is null ? null : ToByPageKey(previous, CrawlCompareMode.SameSite);
         // Key order makes the chosen example independent of input order; keying is always SameSite
         // here.
         foreach (var (key, cur) in ToByPageKey(current, CrawlCompareMode.SameSite)
@@ -90,7 +90,7 @@ public static class CrawlRunPageDiffMetrics
         {
             PageResult? prev = null;
             // With no previous run, prev stays null, so the first page in key order is picked.
-            byA?.TryGetValue(key, out prev);
+            previousByKey?.TryGetValue(key, out prev);
             if (prev is null
                 || prev.StatusCode != cur.StatusCode
                 || !StringEqualsNormalized(prev.Title, cur.Title)

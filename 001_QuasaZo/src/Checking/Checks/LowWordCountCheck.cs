@@ -5,7 +5,7 @@ namespace QuasaZo.Checking.Checks;
 
 public sealed class LowWordCountCheck : ICheck
 {
-    private const int MinContentWords = 50;
+    private const int MinContentWords = VisibleContentMetrics.MinimumWordCount;
 
     public Task<IReadOnlyList<Finding>> CheckAsync(PageContext context, CancellationToken ct = default)
     {
@@ -18,7 +18,7 @@ public sealed class LowWordCountCheck : ICheck
         {
             findings.Add(new Finding(
                 Severity.Warning,
-                "Low Word Count",
+                VisibleContentMetrics.LowWordCountCheckName,
                 $"Page has {wordCount} word{(wordCount == 1 ? "" : "s")} of visible content (minimum {MinContentWords})"));
         }
 
