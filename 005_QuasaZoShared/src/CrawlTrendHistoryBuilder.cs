@@ -20,23 +20,23 @@ public static class CrawlTrendHistoryBuilder
         // Trend only covers runs with the same sitemap URL as the newest completed run, compared
         // after trimming and lower-casing.
         var sameUrl = completed.Where(j => NormalizeSitemapUrl(j.Options.SitemapUrl) == urlKey).ToList();
-        // Takes the ten newest matching runs and reverses them, so the list is actually oldest
-        // first despite its name, which is what ApplyRunOverRunDeltas needs.
-        var historyNewestFirst = sameUrl.Take(10).Reverse().Select(j => new CrawlTrendPointDto
+        // Takes the ten newest matching runs and reverses them, so the list is oldest first, which
+        // is what ApplyRunOverRunDeltas needs.
+        var historyOldestFirst = sameUrl.Take(10).Reverse().Select(j => new CrawlTrendPointDto
         {
             RunAt = j.StartedAt,
             Errors = j.ErrorCount,
             Warnings = j.WarningCount,
             Info = j.InfoCount
         }).ToList();
-        ApplyRunOverRunDeltas(historyNewestFirst);
+        ApplyRunOverRunDeltas(historyOldestFirst);
         // With only one matching run, history is returned but HasComparison stays false.
         var previous = sameUrl.Skip(1).FirstOrDefault();
         if (previous is null)
         {
             return new CrawlDashboardTrendDto
             {
-                History = historyNewestFirst
+                History = historyOldestFirst
             };
         }
 
@@ -63,7 +63,7 @@ public static class CrawlTrendHistoryBuilder
             WarningDelta = warningDelta,
             InfoDelta = infoDelta,
             Direction = direction,
-            History = historyNewestFirst
+            History = historyOldestFirst
         };
     }
 

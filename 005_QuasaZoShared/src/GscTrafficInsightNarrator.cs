@@ -25,7 +25,7 @@ public static class GscTrafficInsightNarrator
     {
         // Falls back to 28 days when movers carry no positive period length, so a zero or negative
         // value never yields an empty or inverted window.
-        var periodDays = movers.PeriodDays > 0 ? movers.PeriodDays : 28;
+        var periodDays = movers.PeriodDays > 0 ? movers.PeriodDays : GscTrafficMoverBuilder.DefaultPeriodDays;
         var referenceEnd = referenceEndDate ?? movers.CurrentPeriodEnd;
         // referenceEndDate overrides movers.CurrentPeriodEnd; if both are unset, the last window
         // ends yesterday in UTC.

@@ -205,7 +205,7 @@ public static class ProjectsOverviewBuilder
             AttentionReason = reason,
             WorstEnvironmentLabel = worst?.Label,
             WorstSiteKey = worst?.SiteKey,
-            AttentionSummary = summary!,
+            AttentionSummary = summary,
             AttentionRank = AttentionReasons.Rank(reason),
             Environments = ordered
         };

@@ -208,9 +208,9 @@ public static class QuasaZoGradeMetricsBuilder
         if (diff.PathsMatched > 0)
             return diff.PathsMatched;
 
-        var matched = diff.PathsMatched + diff.PathsOnlyInBaseline + diff.PathsOnlyInCurrent;
-        if (matched > 0)
-            return matched;
+        var totalPaths = diff.PathsMatched + diff.PathsOnlyInBaseline + diff.PathsOnlyInCurrent;
+        if (totalPaths > 0)
+            return totalPaths;
 
         if (fallbackPathCount > 0)
             return fallbackPathCount;

@@ -67,7 +67,7 @@ public static class QuasaZoGradeRules
             Letter = letter,
             Label = label ?? LabelFor(letter),
             // Tone and letter share one order (Success pairs with A, Danger with F).
-            Tone = (QuasaZoGradeTone)(int)letter,
+            Tone = (QuasaZoGradeTone)letter,
             NumericScore = 4 - (int)letter
         };
     }
